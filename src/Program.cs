@@ -3,7 +3,7 @@
  * advances three rotation angles and invalidates the control. Each paint rotates six axis-aligned
  * corners about X, then Y, then Z, projects them with a simple perspective divide, and draws
  * twelve edges and six dots. The timer lives as long as the control and is stopped when the
- * control is disposed.
+ * control is disposed. Program.Main, the installer's entry point, runs the setup wizard.
  */
 using System;
 using System.IO.Compression;
@@ -13,6 +13,16 @@ using System.Drawing.Drawing2D;
 
 namespace Peldavex.Installer
 {
+    public static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.Run(new SetupWizardForm());
+        }
+    }
+
     // ==========================================
     // CUSTOM RENDERING: 3D ROTATING CYBER-SHIELD
     // ==========================================
