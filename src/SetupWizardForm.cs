@@ -222,6 +222,9 @@ namespace Peldavex.Installer
             contentPanel.Dock = DockStyle.Fill;
             contentPanel.Padding = new Padding(30, 20, 30, 20);
             this.Controls.Add(contentPanel);
+            // Docking runs from the back of the z-order, so the Fill panel must come to the front
+            // to get only the space left between header and footer.
+            contentPanel.BringToFront();
         }
 
         /// <summary>
