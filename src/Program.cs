@@ -6,7 +6,6 @@
  * control is disposed. Program.Main, the installer's entry point, runs the setup wizard.
  */
 using System;
-using System.IO.Compression;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Drawing.Drawing2D;
