@@ -459,9 +459,9 @@ namespace Peldavex.Installer
                 // touches the controls. When the options page was skipped, each checkbox is null
                 // and the value defaults to true, so an upgrade creates the desktop and Start Menu
                 // shortcuts and turns on launching.
-                bool dt = (cbDesktop != null) ? cbDesktop.Checked : true;
-                bool sm = (cbStartMenu != null) ? cbStartMenu.Checked : true;
-                bool lnch = (cbLaunch != null) ? cbLaunch.Checked : true;
+                bool desktop = (cbDesktop != null) ? cbDesktop.Checked : true;
+                bool startMenu = (cbStartMenu != null) ? cbStartMenu.Checked : true;
+                bool launch = (cbLaunch != null) ? cbLaunch.Checked : true;
 
                 // PerformInstall blocks until the install ends, so it runs off the UI thread to
                 // keep the window responsive and able to repaint the progress bar.
@@ -469,7 +469,7 @@ namespace Peldavex.Installer
                 {
                     // The callback receives a percentage and a status text. It is called on the
                     // worker thread, so each update is sent to the UI thread.
-                    bool ok = InstallerEngine.PerformInstall(installDir, dt, sm, lnch, (pct, msg) =>
+                    bool ok = InstallerEngine.PerformInstall(installDir, desktop, startMenu, launch, (pct, msg) =>
                     {
                         try
                         {
